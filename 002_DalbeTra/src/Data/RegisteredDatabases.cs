@@ -1,0 +1,63 @@
+/*
+ * Keeps saved connection strings as values under a per-user registry key, one value per database
+ * named by its Guid, plus a separate value that holds the most recently used id.
+ */
+using System;
+using System.Collections.Generic;
+using Microsoft.Win32;
+using DalbeTra.Model;
+
+namespace DalbeTra.Data
+{
+    /// <summary>
+    /// Registers saved databases and allows reading and modification.
+    /// </summary>
+    public class RegisteredDatabases : IRegisteredDatabases
+    {
+        /// <summary>
+        /// Each access opens the key and creates it if it is missing, so no method needs the key to
+        /// exist beforehand.
+        /// </summary>
+        private RegistryKey RegistryKey => Registry.CurrentUser.CreateSubKey(@"Software\DalbeTra\Databases");
+
+        public Guid MostRecent
+        {
+            // Returns Guid.Empty when the stored value is missing or is not a valid Guid.
+            get => Guid.TryParse(RegistryKey.GetValue("") as string, out Guid id) ? id : Guid.Empty;
+            set => RegistryKey.SetValue("", value.ToString(""));
+        }
+        
+        public IReadOnlyCollection<RegisteredDatabase> GetAll()
+        {
+            var registeredDatabases = new List<RegisteredDatabase>();
+            RegistryKey registryKey = RegistryKey;
+            // Values whose name is not a Guid, or whose data fails to deserialize, are skipped
+            // silently.
+            foreach (string valueName in registryKey.GetValueNames())
+            {
+                try
+                {
+                    var id = new Guid(valueName);
+
+                    registeredDatabases.Add(RegisteredDatabase.Deserialize(id, (string)registryKey.GetValue(valueName)));
+                }
+                catch {}
+            }
+            return registeredDatabases;
+        }
+
+        public Guid Add(string connectionString)
+        {
+            // A new Guid is made on every call, so adding the same connection string twice creates
+            // two separate entries.
+            Guid id = Guid.NewGuid();
+            RegistryKey.SetValue(id.ToString(""), connectionString);
+            return id;
+        }
+
+        public void Delete(Guid id)
+        {
+            RegistryKey.DeleteValue(id.ToString(""), false);
+        }
+    }
+}

@@ -1,0 +1,13 @@
+/*
+ * Progress of a load, from not started through loading to success or failure.
+ */
+namespace DalbeTra.Ui.ViewModels
+{
+    public enum LoadingStatus
+    {
+        NotStarted,
+        IsLoading,
+        Succeeded,
+        Failed
+    }
+}
