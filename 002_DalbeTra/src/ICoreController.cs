@@ -7,8 +7,6 @@ using System;
 using DalbeTra.Data;
 using DalbeTra.ExternalTools;
 using DalbeTra.Model;
-using DalbeTra.Ssms.Access;
-using DalbeTra.Ssms.Commands;
 
 namespace DalbeTra
 {

@@ -1,8 +1,6 @@
 /*
  * Looks up a Database by server name and database name.
  */
-using SimpleRegisteredServers;
-using DalbeTra.Ssms.Commands;
 
 namespace DalbeTra.Ssms
 {

@@ -31,9 +31,9 @@ namespace DalbeTra.Ui.Controllers
             bool IsValid(SqlObject item)
                 => item.Type switch
                 {
-                    SqlObjectType.Function => true,
-                    SqlObjectType.StoredProcedure => true,
-                    SqlObjectType.TableValuedFunction => true,
+                    SqlObjectType.SqlScalarFunction => true,
+                    SqlObjectType.SqlStoredProcedure => true,
+                    SqlObjectType.SqlTableValuedFunction => true,
                     SqlObjectType.Table => true,
                     SqlObjectType.View => true,
                     _ => false,

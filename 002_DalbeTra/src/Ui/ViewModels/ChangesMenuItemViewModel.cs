@@ -63,7 +63,7 @@ namespace DalbeTra.Ui.ViewModels
 
             // At most ten changes are requested; an empty result leaves only the placeholder added
             // below.
-            var changes = Repository.GetLatestChanges(SqlObject.Identifier, maxCommits: 10);
+            var changes = Repository.GetLatestChanges(SqlObject.Identifier, count: 10);
 
             foreach (var change in changes)
             {

@@ -400,16 +400,15 @@ namespace DalbeTra.Ui.ViewModels
 
         private bool CanEditObject(SqlObject o)
         {
-            // Procedures, the three function kinds, views and triggers count as editable; any
+            // Procedures, scalar and table-valued functions, views and triggers count as editable; any
             // other type supports only the sp_help lookup and Object Explorer selection.
-            switch (o.ObjectType)
+            switch (o.Type)
             {
-                case ObjectType.SqlScalarFunction:
-                case ObjectType.SqlStoredProcedure:
-                case ObjectType.SqlInlineTableValuedFunction:
-                case ObjectType.SqlTableValuedFunction:
-                case ObjectType.View:
-                case ObjectType.SqlTrigger:
+                case SqlObjectType.SqlScalarFunction:
+                case SqlObjectType.SqlStoredProcedure:
+                case SqlObjectType.SqlTableValuedFunction:
+                case SqlObjectType.View:
+                case SqlObjectType.SqlDmlTrigger:
                     return true;
             }
 

@@ -51,6 +51,7 @@ namespace DalbeTra.Ui.Views
             set
             {
                 loadedElement = value;
+                Presenter.Content = value;
                 // Visibility follows the Status already in force, so content assigned after a
                 // status change starts out in the right state.
                 loadedElement.Visibility = Status == LoadingStatus.Succeeded ? Visibility.Visible : Visibility.Collapsed;
