@@ -125,7 +125,7 @@ namespace DalbeTra.Tests
         public void DataSourceKeepsRelevantObjectTypes()
         {
             var source = new DatabaseObjectsDataSource(repository, new VersionHistoryRepository(database.ConnectionString));
-            Assert.Equal(new[] { 100, 101, 102, 103, 104, 105, 106, 107 }, source.GetObjects().Select(o => o.ObjectId).OrderBy(i => i));
+            Assert.Equal(new[] { 100, 101, 102, 103, 104, 105, 106, 107, 111 }, source.GetObjects().Select(o => o.ObjectId).OrderBy(i => i));
             Assert.Equal("https://app.example/", source.ApplicationUrl);
             Assert.True(source.IsAvailable);
         }

@@ -7,7 +7,7 @@ INSERT INTO sys.objects (object_id, name, schema_id, parent_object_id, type, is_
     (100, 'Orders', 7, 0, 'U', 0), (101, 'GetOrders', 7, 0, 'P', 0), (102, 'OrdersAudit', 7, 100, 'TR', 0),
     (103, 'ADMIN_Users', 1, 0, 'V', 0), (104, 'ADMINDoWork', 1, 0, 'P', 0), (105, 'ClrSplit', 1, 0, 'FT', 0),
     (106, 'SqlModuleUses', 5, 0, 'U', 0), (107, 'Secret', 7, 0, 'P', 0), (108, 'spt_values', 1, 0, 'U', 1),
-    (109, 'OrderType', 7, 0, 'TT', 0), (110, 'xp_cmd', 1, 0, 'X', 0);
+    (109, 'OrderType', 7, 0, 'TT', 0), (110, 'xp_cmd', 1, 0, 'X', 0), (111, 'ADMIN_Run', 1, 0, 'P', 0);
 INSERT INTO sys.sql_modules VALUES
     (101, E'CREATE PROCEDURE Sales.GetOrders\nAS\nSELECT 100 AS [Percent_Done]', true, false),
     (102, 'CREATE TRIGGER Sales.OrdersAudit ON Sales.Orders AFTER INSERT AS SELECT 2', true, true),
