@@ -400,8 +400,8 @@ namespace DalbeTra.Ui.ViewModels
 
         private bool CanEditObject(SqlObject o)
         {
-            // Procedures, scalar and table-valued functions, views and triggers count as editable; any
-            // other type supports only the sp_help lookup and Object Explorer selection.
+            // Procedures, scalar and table-valued functions, views and triggers count as editable;
+            // any other type supports only the sp_help lookup and Object Explorer selection.
             switch (o.Type)
             {
                 case SqlObjectType.SqlScalarFunction:
