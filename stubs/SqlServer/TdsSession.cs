@@ -244,7 +244,7 @@ namespace SqlServerStandIn
                 {
                     pos++; // maximum length
                     int length = data[pos++];
-                    var bytes = data.Skip(pos).Take(length).ToArray();
+                    var bytes = data.AsSpan(pos, length).ToArray();
                     pos += length;
                     if (length == 0)
                         return DBNull.Value;
@@ -283,7 +283,7 @@ namespace SqlServerStandIn
                         pos += 2;
                         if (length == 0xFFFF)
                             return DBNull.Value;
-                        bytes = data.Skip(pos).Take(length).ToArray();
+                        bytes = data.AsSpan(pos, length).ToArray();
                         pos += length;
                     }
                     return type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.Latin1.GetString(bytes);

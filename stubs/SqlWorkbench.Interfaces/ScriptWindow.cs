@@ -46,7 +46,7 @@ namespace Microsoft.SqlServer.Management.UI.VSIntegration
         }
 
         private int Offset(int line, int column)
-            => Text.Split('\n').Take(line - 1).Sum(l => l.Length + 1) + column - 1;
+            => Lines.Take(line - 1).Sum(l => l.Length + 1) + column - 1;
 
         private string[] Lines => Text.Split('\n');
 
@@ -61,7 +61,7 @@ namespace Microsoft.SqlServer.Management.UI.VSIntegration
         {
             int start = Math.Min(SelectionStart, Caret);
             string inserted = value.Replace("\r\n", "\n").Replace('\r', '\n');
-            Text = Text.Substring(0, start) + inserted + Text.Substring(Math.Max(SelectionStart, Caret));
+            text = text.Substring(0, start) + inserted + text.Substring(Math.Max(SelectionStart, Caret));
             Caret = SelectionStart = start + inserted.Length;
         }
 
