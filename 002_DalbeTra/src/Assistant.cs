@@ -89,7 +89,6 @@ namespace DalbeTra
 
         private void InitializePackage()
         {
-            this.Initialize();
             // Deferred through a DispatcherTimer on the UI thread, so the registry write runs
             // about two seconds after initialization instead of during it. The returned timer is
             // not kept.

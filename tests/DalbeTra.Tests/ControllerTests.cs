@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -202,13 +203,15 @@ namespace DalbeTra.Tests
         {
             string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../../stubs/TortoiseMerge"));
             string output = Path.GetTempFileName();
-            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("TORTOISEMERGE_OUTPUT", output);
 
             var identifier = new Identifier("Sales", "GetOrders");
             var history = new VersionHistoryRepository(StandInDatabase.Builder(Db).ToString());
             var change = history.GetLatestChanges(identifier, 1).Single();
             var texts = history.GetVersionTexts(identifier, change.From, change.To);
+            Assert.Throws<Win32Exception>(() => controller.DiffTool.ShowChange(change, texts[0], texts[1]));
+
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             controller.DiffTool.ShowChange(change, texts[0], texts[1]);
 
             for (int i = 0; i < 100 && !File.ReadAllText(output).Contains("@@"); i++)

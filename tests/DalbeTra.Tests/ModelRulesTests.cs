@@ -129,6 +129,7 @@ namespace DalbeTra.Tests
             Assert.False(CyratiaMetaObject.TryExtractFromAutoCommentString(header + " * </AUTOCOMMENT>", header.IndexOf("Orders"), out _));
             Assert.False(CyratiaMetaObject.TryExtractFromAutoCommentString(header.Replace("menu items", "things"), header.IndexOf("Orders"), out _));
             Assert.False(CyratiaMetaObject.TryExtractFromAutoCommentString(header.Replace("(042)", "(x)"), header.IndexOf("Orders"), out _));
+            Assert.False(CyratiaMetaObject.TryExtractFromAutoCommentString(header, header.IndexOf("AUTOCOMMENT"), out _));
         }
 
         [Theory]

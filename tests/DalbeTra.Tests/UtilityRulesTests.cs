@@ -37,6 +37,35 @@ namespace DalbeTra.Tests
             target = new List<string> { "x", "y" };
             SeriesUtil.Merge(target, new[] { "p", "q", "r" }, comparer);
             Assert.Equal(new[] { "p", "q", "r" }, target);
+
+            target = new List<string> { "a", "b", "b", "c" };
+            SeriesUtil.Merge(target, new[] { "a", "x", "y", "c" }, comparer);
+            Assert.Equal(new[] { "a", "x", "y", "c" }, target);
+
+            target = new List<string> { "a", "b" };
+            SeriesUtil.Merge(target, new[] { "a", "c" }, comparer);
+            Assert.Equal(new[] { "a", "c" }, target);
+
+            var longSource = Enumerable.Range(0, 200000).Select(i => "s" + i).ToArray();
+            target = Enumerable.Range(0, 200000).Select(i => "t" + i).ToList();
+            SeriesUtil.Merge(target, longSource, comparer);
+            Assert.Equal(longSource, target);
+        }
+
+        [Fact]
+        public void ParameterlessCommandIgnoresItsParameter()
+        {
+            bool ran = false;
+            var command = new RelayCommand(() => ran = true, () => !ran);
+            Assert.True(command.CanExecute(new object()));
+            command.Execute(42);
+            Assert.True(ran);
+        }
+
+        [Fact]
+        public void UnescapeLiteralTakesADoubledBackslashAsOne()
+        {
+            Assert.Equal(@"C:\new\tab" + "\n'", SqlUtils.UnescapeLiteral(@"'C:\\new\\tab\n'''"));
         }
 
         private class Node

@@ -23,25 +23,27 @@ namespace DalbeTra.Data
         public Guid MostRecent
         {
             // Returns Guid.Empty when the stored value is missing or is not a valid Guid.
-            get => Guid.TryParse(RegistryKey.GetValue("") as string, out Guid id) ? id : Guid.Empty;
-            set => RegistryKey.SetValue("", value.ToString(""));
+            get { using (var key = RegistryKey) return Guid.TryParse(key.GetValue("") as string, out Guid id) ? id : Guid.Empty; }
+            set { using (var key = RegistryKey) key.SetValue("", value.ToString("")); }
         }
         
         public IReadOnlyCollection<RegisteredDatabase> GetAll()
         {
             var registeredDatabases = new List<RegisteredDatabase>();
-            RegistryKey registryKey = RegistryKey;
-            // Values whose name is not a Guid, or whose data fails to deserialize, are skipped
-            // silently.
-            foreach (string valueName in registryKey.GetValueNames())
+            using (RegistryKey registryKey = RegistryKey)
             {
-                try
+                // Values whose name is not a Guid, or whose data fails to deserialize, are skipped
+                // silently.
+                foreach (string valueName in registryKey.GetValueNames())
                 {
-                    var id = new Guid(valueName);
+                    try
+                    {
+                        var id = new Guid(valueName);
 
-                    registeredDatabases.Add(RegisteredDatabase.Deserialize(id, (string)registryKey.GetValue(valueName)));
+                        registeredDatabases.Add(RegisteredDatabase.Deserialize(id, (string)registryKey.GetValue(valueName)));
+                    }
+                    catch {}
                 }
-                catch {}
             }
             return registeredDatabases;
         }
@@ -51,13 +53,15 @@ namespace DalbeTra.Data
             // A new Guid is made on every call, so adding the same connection string twice creates
             // two separate entries.
             Guid id = Guid.NewGuid();
-            RegistryKey.SetValue(id.ToString(""), connectionString);
+            using (var key = RegistryKey)
+                key.SetValue(id.ToString(""), connectionString);
             return id;
         }
 
         public void Delete(Guid id)
         {
-            RegistryKey.DeleteValue(id.ToString(""), false);
+            using (var key = RegistryKey)
+                key.DeleteValue(id.ToString(""), false);
         }
     }
 }

@@ -76,7 +76,7 @@ namespace DalbeTra.ExternalTools
             }
             catch (Exception)
             {
-                Debugger.Launch();
+                throw;
             }
         }
     }

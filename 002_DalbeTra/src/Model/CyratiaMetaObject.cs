@@ -84,7 +84,11 @@ namespace DalbeTra.Model
 
 
             var currentLine = GetLineOfIndex(cursorIndex);
-            var foundLine = GetLineOfIndex(autoCommentText.LastIndexOf("is called from the following", cursorIndex, StringComparison.Ordinal));
+            var foundIndex = autoCommentText.LastIndexOf("is called from the following", cursorIndex, StringComparison.Ordinal);
+            if (foundIndex < 0)
+                return false;
+
+            var foundLine = GetLineOfIndex(foundIndex);
 
             string type = null;
             // The colon after each key prevents prefix clashes: "published web service:" does not

@@ -80,64 +80,71 @@ namespace DalbeTra.Utilities
         {
             firstValuesFound = firstValuesFound ?? new Dictionary<TType, int>(comparer);
             secondValuesFound = secondValuesFound ?? new Dictionary<TType, int>(comparer);
-            var firstFailed = !first.MoveNext();
-            var secondFailed = !second.MoveNext();
 
-            if (!firstFailed)
+            while (true)
             {
-                firstValuesFound.Add(first.Current, firstIndex);
-            }
+                var firstFailed = !first.MoveNext();
+                var secondFailed = !second.MoveNext();
 
-            if (!secondFailed)
-            {
-                secondValuesFound.Add(second.Current, secondIndex);
-            }
-
-            if (firstFailed || secondFailed)
-            {
-                // one of both is at its end. next item has to match in the other sequence to qualify
-                if (firstFailed)
+                // A repeated value keeps its first, nearest offset.
+                if (!firstFailed && !firstValuesFound.ContainsKey(first.Current))
                 {
-                    do
-                    {
-                        if (firstValuesFound.ContainsKey(second.Current))
-                        {
-                            return (firstValuesFound[second.Current], secondIndex);
-                        }
+                    firstValuesFound.Add(first.Current, firstIndex);
+                }
 
-                        secondIndex++;
-                    } while (second.MoveNext());
+                if (!secondFailed && !secondValuesFound.ContainsKey(second.Current))
+                {
+                    secondValuesFound.Add(second.Current, secondIndex);
+                }
+
+                if (firstFailed || secondFailed)
+                {
+                    // One or both are at their end. Next item has to match in the other sequence to
+                    // qualify; when both ended on this step, nothing is left to match.
+                    if (firstFailed && !secondFailed)
+                    {
+                        do
+                        {
+                            if (firstValuesFound.ContainsKey(second.Current))
+                            {
+                                return (firstValuesFound[second.Current], secondIndex);
+                            }
+
+                            secondIndex++;
+                        } while (second.MoveNext());
+                    }
+                    else if (!firstFailed)
+                    {
+                        do
+                        {
+                            if (secondValuesFound.ContainsKey(first.Current))
+                            {
+                                return (firstIndex, secondValuesFound[first.Current]);
+                            }
+
+                            firstIndex++;
+                        } while (first.MoveNext());
+                    }
+
+                    return (firstIndex, secondIndex);
                 }
                 else
                 {
-                    do
+                    // Each side's current item is checked against everything already seen on the
+                    // other side, so a match is found as soon as its farther element is reached.
+                    if (firstValuesFound.ContainsKey(second.Current))
                     {
-                        if (secondValuesFound.ContainsKey(first.Current))
-                        {
-                            return (firstIndex, secondValuesFound[first.Current]);
-                        }
+                        return (firstValuesFound[second.Current], secondIndex);
+                    }
 
-                        firstIndex++;
-                    } while (first.MoveNext());
+                    if (secondValuesFound.ContainsKey(first.Current))
+                    {
+                        return (firstIndex, secondValuesFound[first.Current]);
+                    }
+
+                    firstIndex++;
+                    secondIndex++;
                 }
-
-                return (firstIndex, secondIndex);
-            }
-            else
-            {
-                // Each side's current item is checked against everything already seen on the other
-                // side, so a match is found as soon as its farther element is reached.
-                if (firstValuesFound.ContainsKey(second.Current))
-                {
-                    return (firstValuesFound[second.Current], secondIndex);
-                }
-
-                if (secondValuesFound.ContainsKey(first.Current))
-                {
-                    return (firstIndex, secondValuesFound[first.Current]);
-                }
-
-                return FindNextCommonElement(first, second, comparer, firstValuesFound, secondValuesFound, firstIndex + 1, secondIndex + 1);
             }
         }
     }

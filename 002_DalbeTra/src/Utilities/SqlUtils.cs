@@ -233,8 +233,8 @@ namespace DalbeTra.Utilities
 
         /// <summary>
         /// Only literals starting with a single quote are changed. The outer quotes are dropped, ''
-        /// becomes ', and backslash sequences become their characters, with a doubled backslash
-        /// replaced last. Other values and null pass through.
+        /// becomes ', and backslash sequences become their characters; a doubled backslash stands for
+        /// one backslash and starts no sequence. Other values and null pass through.
         /// </summary>
         public static string UnescapeLiteral(string literal)
         {
@@ -247,6 +247,7 @@ namespace DalbeTra.Utilities
             {
                 literal = literal.Substring(1, literal.Length - 2);
                 literal = literal.Replace("''", "'");
+                literal = literal.Replace("\\\\", "\0");
                 literal = literal.Replace("\\\"", "\"");
                 literal = literal.Replace("\\n", "\n");
                 literal = literal.Replace("\\r", "\r");
@@ -255,7 +256,7 @@ namespace DalbeTra.Utilities
                 literal = literal.Replace("\\b", "\b");
                 literal = literal.Replace("\\f", "\f");
                 literal = literal.Replace("\\v", "\v");
-                literal = literal.Replace("\\\\", "\\");
+                literal = literal.Replace("\0", "\\");
             }
 
             return literal;

@@ -149,7 +149,7 @@ namespace DalbeTra.Ui.ViewModels
             }
 
             if (!trimmedUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
-                !trimmedUrl.StartsWith("https://", StringComparison.Ordinal))
+                !trimmedUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
@@ -234,11 +234,18 @@ namespace DalbeTra.Ui.ViewModels
             // Only nodes holding one of the returned ids pass the predicate. This replaces the
             // name filter until FilterText changes again, because the setter reapplies the name
             // filter.
-            var objectIds = DataSource.SearchObjectDefinitions(FilterText);
+            try
+            {
+                var objectIds = DataSource.SearchObjectDefinitions(FilterText);
 
-            items.UpdateVisibility((string name, SqlObject o) => o != null && objectIds.Contains(o.ObjectId));
+                items.UpdateVisibility((string name, SqlObject o) => o != null && objectIds.Contains(o.ObjectId));
 
-            Status = LoadingStatus.Succeeded;
+                Status = LoadingStatus.Succeeded;
+            }
+            catch (Exception)
+            {
+                Status = LoadingStatus.Failed;
+            }
         }
 
         private void ApplyFilters()

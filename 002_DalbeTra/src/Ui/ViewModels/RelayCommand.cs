@@ -8,7 +8,7 @@ using System.Windows.Input;
 
 namespace DalbeTra.Ui.ViewModels
 {
-    public class RelayCommand : RelayCommand<string>
+    public class RelayCommand : RelayCommand<object>
     {
         /// <summary>
         /// A null canExecute makes the command always executable.

@@ -284,6 +284,8 @@ namespace DalbeTra.Ui.Views
             // Clearing the index turns navigation and opening into no-ops until SetResult lists
             // rows again; matches keeps its old entries but nothing can reach them.
             selectedIndex = null;
+            foreach (var row in matchesPanel.Controls.Cast<Control>().ToList())
+                row.Dispose();
             matchesPanel.Controls.Clear();
             ResultPanel.Visible = false;
             ResumeLayout();
