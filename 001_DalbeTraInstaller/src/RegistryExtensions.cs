@@ -16,8 +16,8 @@ namespace DalbeTra.Installer
 
         private static void SetValue(RegistryKey root, string key, string name, object value)
         {
-            var subKey = root.CreateSubKey(key);
-            subKey.SetValue(name, value);
+            using (var subKey = root.CreateSubKey(key))
+                subKey.SetValue(name, value);
         }
     }
 }
