@@ -75,11 +75,12 @@ namespace DalbeTra.Utilities
         /// ends, only the other advances. With no common value it returns both remaining lengths,
         /// so all remaining target items are removed and all remaining source items inserted.
         /// </summary>
-        private static (int TargetOffset, int SourceOffest) FindNextCommonElement<TType>(IEnumerator<TType> first, IEnumerator<TType> second, IEqualityComparer<TType> comparer, IDictionary<TType, int> firstValuesFound = null, IDictionary<TType, int> secondValuesFound = null,
-            int firstIndex = 0, int secondIndex = 0)
+        private static (int TargetOffset, int SourceOffest) FindNextCommonElement<TType>(IEnumerator<TType> first, IEnumerator<TType> second, IEqualityComparer<TType> comparer)
         {
-            firstValuesFound = firstValuesFound ?? new Dictionary<TType, int>(comparer);
-            secondValuesFound = secondValuesFound ?? new Dictionary<TType, int>(comparer);
+            var firstValuesFound = new Dictionary<TType, int>(comparer);
+            var secondValuesFound = new Dictionary<TType, int>(comparer);
+            var firstIndex = 0;
+            var secondIndex = 0;
 
             while (true)
             {
