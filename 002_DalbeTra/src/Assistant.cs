@@ -141,8 +141,8 @@ namespace DalbeTra
         private void InitRegistryKey()
         {
             // Add a registry key to disable assembly preloading.
-            var assemblyPreloadKey = UserRegistryRoot.CreateSubKey("Packages\\{" + PackageGuidString + "}");
-            assemblyPreloadKey.SetValue("SkipLoading", 1);
+            using (var assemblyPreloadKey = UserRegistryRoot.CreateSubKey("Packages\\{" + PackageGuidString + "}"))
+                assemblyPreloadKey.SetValue("SkipLoading", 1);
         }
 
         private void InitIpc(ICoreController coreController)

@@ -1,6 +1,6 @@
 /*
- * Keeps one per-user option as a registry integer, opening or creating the key on every access. A
- * missing or non-integer value reads as false.
+ * Keeps one per-user option as a registry integer, opening or creating the key on every access and
+ * closing it after. A missing or non-integer value reads as false.
  */
 using Microsoft.Win32;
 
@@ -10,8 +10,8 @@ namespace DalbeTra
     {
         public bool ShowCyratiaSpecificObjects
         {
-            get => RegistryKey.GetValue("ShowCyratiaObjects") is int value ? value != 0 : false;
-            set => RegistryKey.SetValue("ShowCyratiaObjects", value ? 1 : 0);
+            get { using (var key = RegistryKey) return key.GetValue("ShowCyratiaObjects") is int value ? value != 0 : false; }
+            set { using (var key = RegistryKey) key.SetValue("ShowCyratiaObjects", value ? 1 : 0); }
         }
 
         private RegistryKey RegistryKey => Registry.CurrentUser.CreateSubKey(@"Software\DalbeTra");

@@ -14,9 +14,10 @@ namespace DalbeTra.Ipc
         public static string GetProcessOwner(Process process)
         {
             var query = "Select * From Win32_Process Where ProcessID = " + process.Id;
-            var searcher = new ManagementObjectSearcher(query);
-            var moc = searcher.Get();
+            using(var searcher = new ManagementObjectSearcher(query))
+            using(var moc = searcher.Get())
             foreach(ManagementObject mo in moc.OfType<ManagementObject>())
+            using(mo)
             {
                 // GetOwner fills the first slot with the user name and the second with the domain.
                 // A return value of zero means success; any other value, or no matching process,

@@ -57,9 +57,16 @@ namespace DalbeTra.Ssms
                 try
                 {
                     File.WriteAllText(path, StringUtils.ConvertLineBreaks(sql));
-                    ServiceCache.ScriptFactory.CreateNewScript(path, uiConnectionInfo, null, title);
-                    // The file is removed right after the script window has been created from it.
-                    File.Delete(path);
+                    // The file is removed right after the script window has been created from it,
+                    // or creating it has failed.
+                    try
+                    {
+                        ServiceCache.ScriptFactory.CreateNewScript(path, uiConnectionInfo, null, title);
+                    }
+                    finally
+                    {
+                        File.Delete(path);
+                    }
                 }
                 catch {}
             });
@@ -98,8 +105,14 @@ namespace DalbeTra.Ssms
                     UIConnectionInfo uiConnectionInfo = activeWndConnectionInfo.UIConnectionInfo;
                     
                     File.WriteAllText(sqlFilePath, StringUtils.ConvertLineBreaks(sql));
-                    ServiceCache.ScriptFactory.CreateNewScript(sqlFilePath, uiConnectionInfo, null, title);
-                    File.Delete(sqlFilePath);
+                    try
+                    {
+                        ServiceCache.ScriptFactory.CreateNewScript(sqlFilePath, uiConnectionInfo, null, title);
+                    }
+                    finally
+                    {
+                        File.Delete(sqlFilePath);
+                    }
                 }
                 catch {}
             });

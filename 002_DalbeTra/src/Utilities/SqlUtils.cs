@@ -243,7 +243,7 @@ namespace DalbeTra.Utilities
                 return null;
             }
 
-            if (literal[0] == '\'')
+            if (literal.Length > 0 && literal[0] == '\'')
             {
                 literal = literal.Substring(1, literal.Length - 2);
                 literal = literal.Replace("''", "'");

@@ -48,8 +48,8 @@ namespace DalbeTra.Ui.ViewModels
 
                 displayNodeCount = value;
 
-                // Only children currently in Children receive the new value.
-                foreach (var c in Children)
+                // Every child, hidden or not, receives the new value.
+                foreach (var c in AllChildren)
                     c.DisplayNodeCount = value;
 
                 UpdateNodeCount();
