@@ -47,7 +47,7 @@ namespace DalbeTra.Tests
                 LauncherInstaller.Install(installer);
 
                 Assert.Equal(File.ReadAllBytes(Path.Combine(Output.FullName, "DalbeTra.dll")), File.ReadAllBytes(Path.Combine(ide, "Extensions", "DalbeTra", "DalbeTra.dll")));
-                Assert.Equal(File.ReadAllBytes(Path.Combine(Repository, "002_DalbeTra", "DalbeTra.pkgdef")), File.ReadAllBytes(Path.Combine(ide, "Extensions", "DalbeTra", "DalbeTra.pkgdef")));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Repository, "DalbeTra", "DalbeTra.pkgdef")), File.ReadAllBytes(Path.Combine(ide, "Extensions", "DalbeTra", "DalbeTra.pkgdef")));
                 Assert.Equal(File.ReadAllBytes(Path.Combine(Repository, "Launcher", "bin", configuration, "net48", "Launcher.exe")), File.ReadAllBytes(Path.Combine(work, "Lanvarel AB", "DalbeTra", "Launcher.exe")));
 
                 using (var key = Registry.ClassesRoot.OpenSubKey("dalbetra"))
