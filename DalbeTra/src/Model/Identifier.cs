@@ -50,14 +50,14 @@ namespace DalbeTra.Model
             bool DoesNotNeedQuotes(char c)
                 => 'A' <= c && c <= 'Z' || 'a' <= c && c <= 'z' || c == '_';
 
-            string needsQuotes(string input)
+            string QuoteIfNeeded(string input)
             {
                 if (String.IsNullOrEmpty(input)) return input;
                 if (input.All(DoesNotNeedQuotes)) return input;
                 return "[" + input.Replace("]", "]]") + "]";
             }
 
-            return needsQuotes(name);
+            return QuoteIfNeeded(name);
         }
 
         public static bool TryExtractFromString(string sql, int index, out Identifier identifier)

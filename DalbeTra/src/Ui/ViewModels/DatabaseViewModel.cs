@@ -388,21 +388,21 @@ namespace DalbeTra.Ui.ViewModels
             var cyratiaPublic = allObjects.Remove(o => o.IsCyratiaPublic);
             var cyratiaSpecific = allObjects.Remove(o => o.IsCyratiaSpecific);
 
-            var spLocalRoot = new SqlObjectViewModel(null)
+            var publicLocalRoot = new SqlObjectViewModel(null)
             {
                 Name = "<Cyratia Public>",
             };
-            var publicLocalRoot = new SqlObjectViewModel(null)
+            var privateLocalRoot = new SqlObjectViewModel(null)
             {
                 Name = "<Cyratia Private>",
             };
 
             PopulateLocalRoot(rootNode, allObjects);
-            PopulateLocalRoot(spLocalRoot, cyratiaPublic);
-            PopulateLocalRoot(publicLocalRoot, cyratiaSpecific);
+            PopulateLocalRoot(publicLocalRoot, cyratiaPublic);
+            PopulateLocalRoot(privateLocalRoot, cyratiaSpecific);
 
-            rootNode.AllChildren.Add(spLocalRoot);
             rootNode.AllChildren.Add(publicLocalRoot);
+            rootNode.AllChildren.Add(privateLocalRoot);
         }
 
         private bool CanEditObject(SqlObject o)
