@@ -265,7 +265,7 @@ ORDER BY
                     }
 
                     // GetClrModule runs only when the SQL module query found no row.
-                    return GetSqlModule() ?? (Module)GetClrModule();
+                    return GetSqlModule() ?? GetClrModule();
                 }
                 finally
                 {

@@ -116,7 +116,7 @@ ORDER BY
                 {
                     // Running text of the object, brought up to date row by row in ascending time
                     // order.
-                    var currentVersion = (string)null;
+                    string currentVersion = null;
 
                     while (reader.Read())
                     {

@@ -70,9 +70,8 @@ namespace DalbeTra.Model
                 start = start < 0 ? 0 : start;
                 end = end < 0 ? autoCommentText.Length : end;
 
-                var result = autoCommentText.Substring(start + 1, end - start - 1)
+                return autoCommentText.Substring(start + 1, end - start - 1)
                     .TrimEnd('\n').TrimEnd('\r');
-                return result;
             }
 
             metaObject = null;

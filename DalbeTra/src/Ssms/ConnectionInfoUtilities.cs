@@ -66,7 +66,7 @@ namespace DalbeTra.Ssms
                 uiConnectionInfo.AdvancedOptions.Add(EncryptConnectionKey, connectionString.Encrypt ? TrueValue : FalseValue);
                 // TrustServerCertificate is recorded only when encryption is on, so the reverse
                 // conversion sets it only in that case.
-                if((bool)connectionString.Encrypt && connectionString.TrustServerCertificate)
+                if(connectionString.Encrypt && connectionString.TrustServerCertificate)
                 {
                     uiConnectionInfo.AdvancedOptions.Add(TrustServerCertificateKey, TrueValue);
                 }

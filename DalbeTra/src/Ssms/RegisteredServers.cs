@@ -58,11 +58,9 @@ namespace DalbeTra.Ssms
 
             var connectionInfo = ConnectionInfoUtilities.CreateConnectionInfo(builder, connectionId, customConnectionColor);
 
-            var result = new Database(builder, connectionInfo) {
+            return new Database(builder, connectionInfo) {
                 RegisteredServerName = registeredServer.Name
             };
-
-            return result;
         }
 
         internal static IEnumerable<dynamic> AllRegisteredServers(dynamic root)

@@ -71,7 +71,7 @@ namespace DalbeTra.Ui.Controllers
 
             // The query is lazy: filtering runs when the view enumerates the result. Because it
             // only filters, results keep the schema-then-name order set in the constructor.
-            IEnumerable<SqlObject> result = sqlObjects
+            return sqlObjects
                 .Where(w => showCyratiaObjects || !w.IsCyratiaSpecific)
                 .Where(sqlObject =>
             {
@@ -93,8 +93,6 @@ namespace DalbeTra.Ui.Controllers
 
                 return true;
             });
-
-            return result;
         }
 
         private void OnShowCyratiaObjectsChanged()

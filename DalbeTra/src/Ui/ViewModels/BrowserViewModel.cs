@@ -124,13 +124,11 @@ namespace DalbeTra.Ui.ViewModels
             // Each entry gets its own repositories, built on the database's connection string.
             var dataSource = new DatabaseObjectsDataSource(new SqlRepository(connectionString), new VersionHistoryRepository(connectionString));
             var objectExplorer = new ObjectExplorer(database);
-            var databaseViewModel = new DatabaseViewModel(database, dataSource, CoreController, objectExplorer)
+            return new DatabaseViewModel(database, dataSource, CoreController, objectExplorer)
             {
                 Name = database.DatabaseName,
                 RegisteredDatabaseId = databaseId
             };
-
-            return databaseViewModel;
         }
 
         private void PopulateDropdownWithInitialValues()
