@@ -40,10 +40,11 @@ namespace DalbeTra.Data
 
         internal static bool IsRelevantObjectType(SqlObjectType type)
         {
-            int value = (int)type;
-            // Keeps types whose numeric value is 1 to 4 or 6 to 13; value 5, zero, negatives and
-            // anything above 13 are dropped.
-            return (value >= 1 && value <= 4) || (value >= 6 && value <= 13);
+            // Keeps Table to ClrStoredProcedure and SqlTableValuedFunction to AggregateFunction;
+            // Unknown, ExtendedProcedure, TableType, Diagram and values outside the enum are
+            // dropped.
+            return (type >= SqlObjectType.Table && type <= SqlObjectType.ClrStoredProcedure)
+                || (type >= SqlObjectType.SqlTableValuedFunction && type <= SqlObjectType.AggregateFunction);
         }
     }
 }
