@@ -67,17 +67,10 @@ namespace DalbeTra.ExternalTools
             string tempDirectoryPath = GetTemporaryDirectoryPath();
             string previousFilePath = StoreInTemporaryLocation(from, tempDirectoryPath, "P");
             string currentFilePath = StoreInTemporaryLocation(to, tempDirectoryPath, "C");
-            try
-            {
-                // The base side is the older text and the mine side the newer, so the diff reads
-                // from previous to current.
-                string arguments = string.Format(@"/base:""{0}"" /basename:""{1}"" /mine:""{2}"" /minename:""{3}"" /readonly", previousFilePath, change.From.ChangeDatetime, currentFilePath, change.To.ChangeDatetime);
-                Process.Start("TortoiseMerge.exe", arguments);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            // The base side is the older text and the mine side the newer, so the diff reads from
+            // previous to current.
+            string arguments = string.Format(@"/base:""{0}"" /basename:""{1}"" /mine:""{2}"" /minename:""{3}"" /readonly", previousFilePath, change.From.ChangeDatetime, currentFilePath, change.To.ChangeDatetime);
+            Process.Start("TortoiseMerge.exe", arguments);
         }
     }
 }
