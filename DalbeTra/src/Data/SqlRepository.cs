@@ -240,8 +240,7 @@ ORDER BY
 
             using (SqlConnection connection = OpenConnection())
             {
-                SqlCommand command = connection.CreateCommand();
-                try
+                using (SqlCommand command = connection.CreateCommand())
                 {
                     // One parameter serves both queries, since only CommandText changes between
                     // them.
@@ -266,10 +265,6 @@ ORDER BY
 
                     // GetClrModule runs only when the SQL module query found no row.
                     return GetSqlModule() ?? GetClrModule();
-                }
-                finally
-                {
-                    command?.Dispose();
                 }
             }
         }
