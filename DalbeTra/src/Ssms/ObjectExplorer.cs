@@ -92,21 +92,21 @@ namespace DalbeTra.Ssms
                 // For table dbo.Orders in database Sales on server SRV1, the full path is
                 // Server[@Name='SRV1']/Database[@Name='Sales']/Table[@Name='Orders' and
                 // @Schema='dbo'].
-                string d = "[@Name='" + o.Identifier.ObjectName + "' and @Schema='" + o.Identifier.SchemaName + "']";
+                string namePredicate = "[@Name='" + o.Identifier.ObjectName + "' and @Schema='" + o.Identifier.SchemaName + "']";
                 switch(o.ObjectType)
                 {
                     case ObjectType.Procedure:
-                        return "/StoredProcedure" + d;
+                        return "/StoredProcedure" + namePredicate;
                     case ObjectType.Table:
-                        return "/Table" + d;
+                        return "/Table" + namePredicate;
                     case ObjectType.View:
-                        return "/View" + d;
+                        return "/View" + namePredicate;
                     case ObjectType.Function:
-                        return "/UserDefinedFunction" + d;
+                        return "/UserDefinedFunction" + namePredicate;
                     case ObjectType.TableType:
-                        return "/UserDefinedTableType" + d;
+                        return "/UserDefinedTableType" + namePredicate;
                     case ObjectType.AggregateFunction:
-                        return "/UserDefinedAggregate" + d;
+                        return "/UserDefinedAggregate" + namePredicate;
                     case ObjectType.Diagram:
                         return null;
                     case ObjectType.DmlTrigger:
