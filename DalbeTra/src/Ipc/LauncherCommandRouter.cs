@@ -66,13 +66,13 @@ namespace DalbeTra.Ipc
 
         private void EditObject(string args)
         {
-            string[] id = Identifier.Parse(args, 4);
+            string[] nameParts = Identifier.Parse(args, 4);
             // When the fourth part is null, the third part is taken as the object name with no
             // schema.
-            Identifier sqlIdentifier = id[3] == null
-                ? new Identifier(null, id[2])
-                : new Identifier(id[2], id[3]);
-            Controller.EditObject(id[0], id[1], sqlIdentifier);
+            Identifier sqlIdentifier = nameParts[3] == null
+                ? new Identifier(null, nameParts[2])
+                : new Identifier(nameParts[2], nameParts[3]);
+            Controller.EditObject(nameParts[0], nameParts[1], sqlIdentifier);
         }
 
         private void EditSql(string args)
