@@ -56,17 +56,7 @@ namespace DalbeTra.Ssms
             {
                 try
                 {
-                    File.WriteAllText(path, StringUtils.ConvertLineBreaks(sql));
-                    // The file is removed right after the script window has been created from it,
-                    // or creating it has failed.
-                    try
-                    {
-                        ServiceCache.ScriptFactory.CreateNewScript(path, uiConnectionInfo, null, title);
-                    }
-                    finally
-                    {
-                        File.Delete(path);
-                    }
+                    CreateScriptFromFile(path, sql, uiConnectionInfo, title);
                 }
                 catch {}
             });
@@ -104,15 +94,7 @@ namespace DalbeTra.Ssms
                     CurrentlyActiveWndConnectionInfo activeWndConnectionInfo = ServiceCache.ScriptFactory.CurrentlyActiveWndConnectionInfo;
                     UIConnectionInfo uiConnectionInfo = activeWndConnectionInfo.UIConnectionInfo;
                     
-                    File.WriteAllText(sqlFilePath, StringUtils.ConvertLineBreaks(sql));
-                    try
-                    {
-                        ServiceCache.ScriptFactory.CreateNewScript(sqlFilePath, uiConnectionInfo, null, title);
-                    }
-                    finally
-                    {
-                        File.Delete(sqlFilePath);
-                    }
+                    CreateScriptFromFile(sqlFilePath, sql, uiConnectionInfo, title);
                 }
                 catch {}
             });
@@ -169,6 +151,21 @@ namespace DalbeTra.Ssms
                 document.Selection.SelectAll();
                 document.Selection.Insert(sql);
                 document.Selection.MoveTo(1, 1);
+            }
+        }
+
+        private static void CreateScriptFromFile(string path, string sql, UIConnectionInfo uiConnectionInfo, string title)
+        {
+            File.WriteAllText(path, StringUtils.ConvertLineBreaks(sql));
+            // The file is removed right after the script window has been created from it, or
+            // creating it has failed.
+            try
+            {
+                ServiceCache.ScriptFactory.CreateNewScript(path, uiConnectionInfo, null, title);
+            }
+            finally
+            {
+                File.Delete(path);
             }
         }
 
